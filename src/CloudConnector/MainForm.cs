@@ -2793,7 +2793,7 @@ namespace CloudConnector
                     emailId = textBox1.Text;
                     logger.Info("text box email"+ emailId);
                     commandController.setEmail(emailId);
-                    lblUserName.Text = rm.GetString("User", ci).Replace("{0}", emailId);
+                    lblUserName.Text = rm.GetString("UserStatus", ci).Replace("{0}", emailId);
                     panel7.Visible = false;
                     toolStripMenuItem2.Visible = false;
                     lblExportStatus.Visible = false;
