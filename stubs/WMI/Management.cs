@@ -1,12 +1,14 @@
 // Stand-in for WMI (System.Management), which is part of Windows; Mono's own copy throws
 // NotImplementedException. It has only the types and members that MainForm and COMPortInfo use,
 // and reads the device list (STANDIN_DEVICES): a search gives one object a line, with the line as
-// its Caption, and a watcher polls the list and raises EventArrived when a line appears (creation
-// and arrival queries: __InstanceCreationEvent, EventType = 2) or goes (the others).
+// its Caption, and a watcher polls the list (every WITHIN seconds where the query says so, as WMI
+// does) and raises EventArrived when a line appears (creation and arrival queries:
+// __InstanceCreationEvent, EventType = 2) or goes (the others).
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
 using StandIn;
 
@@ -30,7 +32,7 @@ namespace System.Management
 
     public class ManagementEventWatcher : IDisposable
     {
-        private const int pollInterval = 500; // ms
+        private readonly int pollInterval = 500; // ms
         private readonly bool arrivals;
         private Thread poller;
         private volatile bool running;
@@ -40,6 +42,11 @@ namespace System.Management
         public ManagementEventWatcher(WqlEventQuery query)
         {
             arrivals = query.QueryString.Contains("__InstanceCreationEvent") || query.QueryString.Contains("EventType = 2");
+            Match within = Regex.Match(query.QueryString, @"WITHIN (\d+)");
+            if (within.Success)
+            {
+                pollInterval = int.Parse(within.Groups[1].Value) * 1000;
+            }
         }
 
         public void Start()

@@ -72,6 +72,15 @@ namespace CloudConnector.Tests
             return ((ToolStripMenuItem)Form.MainMenuStrip.Items[0]).DropDownItems[name];
         }
 
+        /// <summary>
+        /// A click on an item of the tray icon's menu.
+        /// </summary>
+        public void TrayMenu(string name)
+        {
+            typeof(ToolStrip).GetMethod("OnItemClicked", BindingFlags.Instance | BindingFlags.NonPublic)
+                .Invoke(Form.ccContextMenuStrip, new object[] { new ToolStripItemClickedEventArgs(Form.ccContextMenuStrip.Items[name]) });
+        }
+
         public object Field(string name)
         {
             return typeof(MainForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(Form);

@@ -16,19 +16,19 @@ namespace CloudConnector.Tests
     {
         private static string CredentialFile = Config.DataFolder + Config.CachedDataFolder + Config.CredentialFileName;
 
-        private static long Now
+        public static long Now
         {
             get { return (long)(DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalMilliseconds; }
         }
 
-        private static void Issue(CommandController controller, int id, string owner, long date)
+        public static void Issue(CommandController controller, int id, string owner, long date)
         {
             var command = new LccCommandVO("READ", true, owner, id, null, 0) { date = date };
             Assert.Equal(1, App.Await(controller.MakeWebPostRequestAsync(controller.WebserviceURL + "/cwds/services/userservice/storecommand",
                 new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(command))).statusCode);
         }
 
-        private static Dictionary<string, object> Stored(Cloud cloud, int id)
+        public static Dictionary<string, object> Stored(Cloud cloud, int id)
         {
             return cloud.Service.Commands.Single(c => (int)c["id"] == id);
         }
