@@ -37,11 +37,9 @@ namespace CloudService
 
         public static void Main(string[] args)
         {
-            using (new CloudServiceStandIn(int.Parse(args[0]), args[1], args.Skip(2)))
-            {
-                Console.WriteLine("Cloud service stand-in on http://127.0.0.1:" + args[0] + "/ (Enter stops it)");
-                Console.ReadLine();
-            }
+            new CloudServiceStandIn(int.Parse(args[0]), args[1], args.Skip(2));
+            Console.WriteLine("Cloud service stand-in on http://127.0.0.1:" + args[0] + "/ (Ctrl+C stops it)");
+            Thread.Sleep(Timeout.Infinite);
         }
 
         /// <summary>

@@ -52,6 +52,14 @@ namespace CloudConnector.Tests
             Pump(300);
         }
 
+        /// <summary>
+        /// The program's cache folder, under the tests' own user data.
+        /// </summary>
+        public static string CachedData
+        {
+            get { return BusinessClasses.Config.DataFolder + BusinessClasses.Config.CachedDataFolder; }
+        }
+
         public static void Plug(params string[] devices)
         {
             File.WriteAllLines(Devices, devices);

@@ -14,7 +14,10 @@ namespace CloudConnector.Tests
 {
     public class CloudTests
     {
-        private static string CredentialFile = Config.DataFolder + Config.CachedDataFolder + Config.CredentialFileName;
+        private static string CredentialFile
+        {
+            get { return App.CachedData + Config.CredentialFileName; }
+        }
 
         public static long Now
         {
@@ -150,7 +153,7 @@ namespace CloudConnector.Tests
                 App.WaitFor(() => app.Text("label9") == "Cloud Connector version 3.0.15 is available. Do you want to install it now?");
                 app.Find<Button>("btnYes").PerformClick();
                 App.WaitFor(() => app.Form.IsDisposed);
-                Assert.True(File.Exists(Config.DataFolder + Config.CachedDataFolder + Config.SetupFileName));
+                Assert.True(File.Exists(App.CachedData + Config.SetupFileName));
             }
         }
 

@@ -11,8 +11,6 @@ namespace CloudConnector.Tests
 {
     public class PBMTests
     {
-        private static readonly string CachedHex = Config.DataFolder + Config.CachedDataFolder + Config.PBMHexFileName;
-
         private static void Reply(App app, LccCommandEventArgs reply)
         {
             app.Form.OnSerialDataReceived(null, reply);
@@ -107,7 +105,7 @@ namespace CloudConnector.Tests
         {
             using (var app = new App("ATmega32U2 no firmware"))
             {
-                File.WriteAllText(CachedHex, string.Concat(Enumerable.Repeat(":100000000C9434000C9451000C9451000C94510049\r\n", 10)));
+                File.WriteAllText(App.CachedData + Config.PBMHexFileName, string.Concat(Enumerable.Repeat(":100000000C9434000C9451000C9451000C94510049\r\n", 10)));
                 App.WaitFor(() => app.Text("lblPBMStatus") == "PBM Status: Connected");
                 app.MenuItem("checkUpdateForPBMToolStripMenuItem").PerformClick();
                 App.WaitFor(() => app.Text("lblPBMUpdateTitle") == "PBM Possibly in DFU Mode");
