@@ -19,19 +19,19 @@ namespace CloudConnector.Tests
             get { return App.CachedData + Config.CredentialFileName; }
         }
 
-        public static long Now
+        private static long Now
         {
             get { return (long)(DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalMilliseconds; }
         }
 
-        public static void Issue(CommandController controller, int id, string owner, long date)
+        private static void Issue(CommandController controller, int id, string owner, long date)
         {
             var command = new LccCommandVO("READ", true, owner, id, null, 0) { date = date };
             Assert.Equal(1, App.Await(controller.MakeWebPostRequestAsync(controller.WebserviceURL + "/cwds/services/userservice/storecommand",
                 new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(command))).statusCode);
         }
 
-        public static Dictionary<string, object> Stored(Cloud cloud, int id)
+        private static Dictionary<string, object> Stored(Cloud cloud, int id)
         {
             return cloud.Service.Commands.Single(c => (int)c["id"] == id);
         }
@@ -103,7 +103,7 @@ namespace CloudConnector.Tests
         }
 
         [Fact]
-        public void ReadCommandRunsOnPhotonMasterAndReadingIsStored()
+        public void ReadCommandReadingsFromPhotonMasterAndModuleAreStored()
         {
             using (var cloud = new Cloud())
             using (var app = new App("PhotonMaster"))
@@ -115,6 +115,12 @@ namespace CloudConnector.Tests
                 App.WaitFor(() => Stored(cloud, 1)["readValue"] != null);
                 Assert.True(long.Parse((string)Stored(cloud, 1)["readValue"]) > 0);
                 Assert.False((bool)Stored(cloud, 1)["active"]);
+
+                // The module's reply, with no command typed, is the current command's reading.
+                app.Form.OnSerialDataReceived(null, new LccCommandEventArgs("05O2E000123456789\r"));
+                App.WaitFor(() => (string)Stored(cloud, 1)["readValue"] == "2E000123");
+                app.Controller.OnSerialDataReceived(null, new LccCommandEventArgs("00000042"));
+                App.WaitFor(() => (string)Stored(cloud, 1)["readValue"] == "00000042");
 
                 App.Plug("PhotonMaster door open");
                 Issue(app.Controller, 2, "anna@lab.example", Now);

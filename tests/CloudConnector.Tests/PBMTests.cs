@@ -131,24 +131,5 @@ namespace CloudConnector.Tests
                 Assert.Equal("3.1B", App.Await(controller.getPBMLatestVersionAsync("/cwds/services/userservice/getlatestappversion/PBM/1")).appVersion);
             }
         }
-
-        [Fact]
-        public void ModuleReadingIsStoredAsCurrentCommandsReading()
-        {
-            using (var cloud = new Cloud())
-            using (var app = new App("PhotonMaster"))
-            {
-                app.EnterEmail("anna@lab.example");
-                app.Connect(cloud.Url);
-                App.WaitFor(() => app.Controller.isRunning);
-                CloudTests.Issue(app.Controller, 7, "anna@lab.example", CloudTests.Now);
-                App.WaitFor(() => CloudTests.Stored(cloud, 7)["readValue"] != null);
-
-                Reply(app, new LccCommandEventArgs("05O2E000123456789\r"));
-                App.WaitFor(() => (string)CloudTests.Stored(cloud, 7)["readValue"] == "2E000123");
-                app.Controller.OnSerialDataReceived(null, new LccCommandEventArgs("00000042"));
-                App.WaitFor(() => (string)CloudTests.Stored(cloud, 7)["readValue"] == "00000042");
-            }
-        }
     }
 }
