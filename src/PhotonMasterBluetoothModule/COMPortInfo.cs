@@ -1,5 +1,6 @@
 namespace PhotonMasterBluetoothModule
 {
+using System.Collections.Generic;
 using System.Management;
 using System.Text.RegularExpressions;
 
@@ -41,9 +42,9 @@ public class COMPortInfo
         return null;
     }
 
-    private static System.Collections.Generic.List<string> getDeviceCaptions()
+    private static List<string> getDeviceCaptions()
     {
-        var captions = new System.Collections.Generic.List<string>();
+        List<string> captions = new List<string>();
         using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT Caption FROM Win32_PnPEntity"))
         using (ManagementObjectCollection devices = searcher.Get())
         {

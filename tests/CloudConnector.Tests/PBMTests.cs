@@ -57,6 +57,14 @@ namespace CloudConnector.Tests
                 // What the export menu sets once its save dialog has given a file name.
                 typeof(MainForm).GetField("exportFileName", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(app.Form, csv);
                 app.Find<TextBox>("txtPMBCommand").Text = "04UB9";
+
+                // A record of a type the program does not know ends the export with an error.
+                Reply(app, new LccCommandEventArgs("05U0000C\r"));
+                Reply(app, new LccCommandEventArgs(Record(0, 0x77, "5", "261214095000")));
+                Assert.Equal("Export Status: Error", app.Text("lblExportStatus"));
+                Assert.False(File.Exists(csv));
+
+                app.Find<TextBox>("txtPMBCommand").Text = "04UB9";
                 Reply(app, new LccCommandEventArgs("05U0003C\r"));
                 Reply(app, new LccCommandEventArgs(Record(0, 0x03, "1234", "261214093000")));
                 Reply(app, new LccCommandEventArgs(Record(1, 0x0E, "100", "261214094000")));
