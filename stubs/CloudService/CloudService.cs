@@ -55,11 +55,6 @@ namespace CloudService
             get { lock (this) return commands.ToList(); }
         }
 
-        public List<Dictionary<string, object>> Events
-        {
-            get { lock (this) return events.ToList(); }
-        }
-
         public void Dispose()
         {
             listener.Close();

@@ -21,7 +21,7 @@ namespace System.Management
             QueryString = queryOrEventClassName;
         }
 
-        public string QueryString { get; set; }
+        public string QueryString { get; private set; }
     }
 
     public class EventArrivedEventArgs : EventArgs
@@ -30,7 +30,7 @@ namespace System.Management
 
     public delegate void EventArrivedEventHandler(object sender, EventArrivedEventArgs e);
 
-    public class ManagementEventWatcher : IDisposable
+    public class ManagementEventWatcher
     {
         private readonly int pollInterval = 500; // ms
         private readonly bool arrivals;
@@ -78,11 +78,6 @@ namespace System.Management
         public void Stop()
         {
             running = false;
-        }
-
-        public void Dispose()
-        {
-            Stop();
         }
 
         private void Raise()
