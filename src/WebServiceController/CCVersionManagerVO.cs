@@ -23,7 +23,7 @@ public class CCVersionManagerVO : AppVersionManagerVO
     public void setNums()
     {
         int[] numArray = new int[3];
-        if (!(string.IsNullOrEmpty(this.appVersion) || !this.appName.Equals("CC")))
+        if (!(string.IsNullOrEmpty(this.appVersion) || !"CC".Equals(this.appName)))
         {
             numArray = (from s in this.appVersion.Split(new char[] { '.' }) select int.Parse(s)).ToArray<int>();
         }

@@ -151,20 +151,25 @@ namespace WebServiceController
                 if (commandTimer.Enabled == true)
                 {
                     commandTimer.Enabled = false;
-                    command = await pullingCommandAsync(emailId);
-                    logger.Debug(MethodBase.GetCurrentMethod().Name + "\r\n Local IP : " + GetLocalIPAddress() + " : commands = " + (command != null ? command.ToString() : null));
-                    if (command != null)
+                    // A poll that finds nothing keeps the current command, whose Bluetooth reply
+                    // may still be on its way.
+                    LccCommandVO pulledCommand = await pullingCommandAsync(emailId);
+                    logger.Debug(MethodBase.GetCurrentMethod().Name + "\r\n Local IP : " + GetLocalIPAddress() + " : commands = " + (pulledCommand != null ? pulledCommand.ToString() : null));
+                    if (pulledCommand != null)
                     {
+                        command = pulledCommand;
                         logger.Info(string.Format("Cloud Connector Services : command {0} recieved.", command.commandText));
-                        // execuateCommand may disable the timer again; it is re-enabled by
-                        // storeCommand or by the line below.
+                        // Polling stays off while the command runs; storeCommand turns it back on
+                        // once the reading is stored, for the Bluetooth module when its reply
+                        // arrives through OnSerialDataReceived.
                         commandTimer.Enabled = false;
                         var result = execuateCommand(command);
                         logger.Debug(MethodBase.GetCurrentMethod().Name + "\r\n Local IP : " + GetLocalIPAddress() + " : count = " + result.ToString());
                     }
-                    // Re-enabled even after a command is sent to the Bluetooth module, whose reply
-                    // arrives later through OnSerialDataReceived.
-                    commandTimer.Enabled = true;
+                    else
+                    {
+                        commandTimer.Enabled = isRunning;
+                    }
                 }
             }
             catch (Exception ex)
@@ -408,9 +413,9 @@ namespace WebServiceController
             {
                 oldCommondCount = commandList.Count;
                 command = commandList[commandList.Count - 1];
-                // A date of 0 or less skips the age check, so such a command is returned even when
-                // inactive.
-                if (command.date > 0)
+                // A date of 0 or less skips the age check; an inactive command is dropped either
+                // way.
+                if (command.date > 0 || !command.active)
                 {
                     System.DateTime origin = new System.DateTime(1970, 1, 1, 0, 0, 0, System.DateTimeKind.Utc);
                     // Command dates are Unix milliseconds; adding one minute gives the expiry,
@@ -459,10 +464,14 @@ namespace WebServiceController
                     {
                         command.active = false;
                         storeCommand(command);
-                        // Restores and focuses the main window so the message box is seen.
-                        mainForm.WindowState = FormWindowState.Normal;
-                        mainForm.Activate();
-                        MessageBox.Show("Unexpected error occurred. Please choose the Reset PBM option from the Cloud Connector main menu. If the issue persists, try restarting the Cloud Connector software.");
+                        // Restores and focuses the main window so the message box is seen, on the
+                        // window's own thread.
+                        mainForm.Invoke((MethodInvoker)delegate
+                        {
+                            mainForm.WindowState = FormWindowState.Normal;
+                            mainForm.Activate();
+                            MessageBox.Show("Unexpected error occurred. Please choose the Reset PBM option from the Cloud Connector main menu. If the issue persists, try restarting the Cloud Connector software.");
+                        });
                     }
                 }
                 else
@@ -542,11 +551,12 @@ namespace WebServiceController
         public async Task<UserVO> getAuthenticatedUserAsync(User user)
         {
             UserVO userVO = null;
-            string url = WebserviceURL + "/cwds/services/userservice/getauthenticateduser/" + user.UserName;
+            string url = WebserviceURL + "/cwds/services/userservice/getauthenticateduser/" + Uri.EscapeDataString(user.UserName);
             Content result = null;
             try
             {
-                result = await MakeWebRequestAsync(url);
+                // The password goes with the name, so that the service checks both.
+                result = await MakeWebPostRequestAsync(url, new JavaScriptSerializer().Serialize(user));
                 if (result.statusCode == 1 && !string.IsNullOrEmpty(result.result))
                 {
                     JavaScriptSerializer js = new JavaScriptSerializer();
@@ -566,7 +576,7 @@ namespace WebServiceController
 
         /// <summary>
         /// Always marks the command inactive before upload and re-enables polling when done, even
-        /// on failure.
+        /// on failure, unless the service was stopped meanwhile.
         /// </summary>
         public async void storeCommand(LccCommandVO result)
         {
@@ -590,7 +600,7 @@ namespace WebServiceController
             {
                 logger.Error(ex.Message, ex);
             }
-            commandTimer.Enabled = true;
+            commandTimer.Enabled = isRunning;
         }
 
 

@@ -23,7 +23,7 @@ public class PBMVersionManagerVO : AppVersionManagerVO
     public void setNums()
     {
         int[] numArray = new int[3];
-        if (!(string.IsNullOrEmpty(this.appVersion) || !this.appName.Equals("PBM")))
+        if (!(string.IsNullOrEmpty(this.appVersion) || !"PBM".Equals(this.appName)))
         {
             string[] strArray = this.appVersion.Split(new char[] { '.' });
             if (strArray.Length == 2)

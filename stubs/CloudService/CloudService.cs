@@ -2,7 +2,7 @@
 // 127.0.0.1 and answers the paths CloudConnector calls with the service's envelope (statusCode,
 // message, and result: the JSON text of the answer). It keeps what it is sent, in memory, and
 // answers from that; files under /cwds/ are served from a folder.
-//   CloudService <port> <folder of files> [user name ...]
+//   CloudService <port> <folder of files> [user name:password ...]
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -20,7 +20,7 @@ namespace CloudService
         private readonly HttpListener listener = new HttpListener();
         private readonly JavaScriptSerializer json = new JavaScriptSerializer();
         private readonly string folder;
-        private readonly HashSet<string> users;
+        private readonly Dictionary<string, string> users;
         private readonly Dictionary<string, bool> statuses = new Dictionary<string, bool>();
         private readonly List<Dictionary<string, object>> commands = new List<Dictionary<string, object>>();
         private readonly List<Dictionary<string, object>> versions = new List<Dictionary<string, object>>();
@@ -29,7 +29,7 @@ namespace CloudService
         public CloudServiceStandIn(int port, string folder, IEnumerable<string> users)
         {
             this.folder = folder;
-            this.users = new HashSet<string>(users);
+            this.users = users.Select(u => u.Split(new[] { ':' }, 2)).ToDictionary(u => u[0], u => u.Length > 1 ? u[1] : "");
             listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
             listener.Start();
             new Thread(Serve) { IsBackground = true }.Start();
@@ -144,7 +144,8 @@ namespace CloudService
                     commands.Add(command);
                     return "";
                 case "getauthenticateduser":
-                    return call.Length > 1 && users.Contains(call[1]) ? (object)new Dictionary<string, object> { { "userName", call[1] } } : "";
+                    Dictionary<string, object> user = json.Deserialize<Dictionary<string, object>>(body);
+                    return call.Length > 1 && users.ContainsKey(call[1]) && Equals(users[call[1]], user["Password"]) ? (object)new Dictionary<string, object> { { "userName", call[1] } } : "";
                 case "addnewappversion":
                     versions.Add(json.Deserialize<Dictionary<string, object>>(body));
                     return "";

@@ -116,7 +116,9 @@ namespace CloudConnector.Tests
                 Assert.True(long.Parse((string)Stored(cloud, 1)["readValue"]) > 0);
                 Assert.False((bool)Stored(cloud, 1)["active"]);
 
-                // The module's reply, with no command typed, is the current command's reading.
+                // The module's reply, with no command typed, is the current command's reading,
+                // even after polls that found no new command.
+                App.Pump(3000);
                 app.Form.OnSerialDataReceived(null, new LccCommandEventArgs("05O2E000123456789\r"));
                 App.WaitFor(() => (string)Stored(cloud, 1)["readValue"] == "2E000123");
                 app.Controller.OnSerialDataReceived(null, new LccCommandEventArgs("00000042"));
@@ -166,10 +168,11 @@ namespace CloudConnector.Tests
         [Fact]
         public void CredentialsAndVersionsWithoutScreen()
         {
-            using (var cloud = new Cloud("lab"))
+            using (var cloud = new Cloud("lab:secret"))
             {
                 var controller = new CommandController(new Form()) { WebserviceURL = cloud.Url };
                 Assert.True(App.Await(controller.validateUserCredentialAsync(new User { UserName = "lab", Password = "secret" })));
+                Assert.False(App.Await(controller.validateUserCredentialAsync(new User { UserName = "lab", Password = "guess" })));
                 Assert.False(App.Await(controller.validateUserCredentialAsync(new User { UserName = "guest", Password = "secret" })));
 
                 controller.setAppLatestVersion(controller.getCCAppVersionManagerVO());
