@@ -798,6 +798,11 @@ namespace CloudConnector
             {
                 pgbCCUpdate.Visible = false;
 
+                if (e.Cancelled || e.Error != null)
+                {
+                    throw e.Error ?? new OperationCanceledException();
+                }
+
                 FileInfo fi = new FileInfo(fileName);
                 if(fi.Length < 100)
                 {
@@ -994,6 +999,8 @@ namespace CloudConnector
 
                 erasePlugin.Start();
 
+                erasePlugin.WaitForExit();
+
                 pgbPBMUpdate.Value = 40;
 
                 Thread.Sleep(1500);
@@ -1060,6 +1067,7 @@ namespace CloudConnector
                 noInitialConnection = false;
                 commandController.commandTimer.Enabled = false;
                 commandController.isRunning = false;
+                isPBMConnected = pbmController.isConnected();
                 startService();
             }
             else
@@ -1201,8 +1209,7 @@ namespace CloudConnector
                         this.BeginInvoke(mSetStatusDelgate, CloudConnectorStatus.NoInternet);
                     }
                     else if (message.Contains("Unable to connect to the remote server") ||
-                                message.Contains("Invalid URI: Invalid port specified") ||
-                                message.Contains("The operation has timed out"))
+                                message.Contains("Invalid URI: Invalid port specified"))
                     {
                         this.BeginInvoke(mSetStatusDelgate, CloudConnectorStatus.NoWebService);
                         hasWebServiceAccess = false;
@@ -1533,7 +1540,7 @@ namespace CloudConnector
             String eventLogBody = JsonConvert.SerializeObject(new EventLog()
             {
                 appName = "Cloud Connector",
-                appVersion = "3.0.14",
+                appVersion = Application.ProductVersion,
                 timestamp = (long)DateTime.UtcNow.Subtract(new DateTime(1970, 1, 1)).TotalMilliseconds,
                 eventType = EventType,
                 eventCategory = "Standard",
@@ -1589,7 +1596,7 @@ namespace CloudConnector
 
         private void btnStartPMTesting_Click(object sender, EventArgs e)
         {
-            txtResult.Text = String.Empty;
+            txtPMResult.Text = String.Empty;
             String command = txtPMCommand.Text.Trim();
 
             Dictionary<string, Protocol> commandSet = getCommandSet();
@@ -1813,7 +1820,7 @@ namespace CloudConnector
                              count = int.Parse(result.result.Substring(3, 4), System.Globalization.NumberStyles.HexNumber) + 1;
                             break;
                         case "R":
-                            if (result.resultByte.Length >= 8)
+                            if (result.resultByte.Length >= 11)
                             {
                                 txtResult.Text += Encoding.UTF8.GetString(result.resultByte, 0, 7)
                                                     + string.Format("{0:X2}", result.resultByte[7])
@@ -1833,7 +1840,8 @@ namespace CloudConnector
                             break;
                     }
                    
-                    if (count == 0)
+                    // Only an export, which the export menu starts by choosing its file, ends here.
+                    if (count == 0 && exportFileName != null)
                     {
 
 
@@ -1907,10 +1915,11 @@ namespace CloudConnector
                         bactToxRef = null;
                         chemToxBlank = null;
                         chemToxRef = null;
+                        exportFileName = null;
                         setStatus(CloudConnectorStatus.ExportCompleted);
                         pbmController.initSerialPort();
                     }
-                    else if (count >= 0)
+                    else if (count > 0)
 
                     {
                         logger.Debug("Count is " + count);
@@ -1928,6 +1937,7 @@ namespace CloudConnector
                     bactToxRef = null;
                     chemToxBlank = null;
                     chemToxRef = null;
+                    exportFileName = null;
                     pbmController.closeSerialPort();
                     setStatus(CloudConnectorStatus.ExportNotCompleted);
                     pbmController.initSerialPort();
@@ -2775,7 +2785,7 @@ namespace CloudConnector
             Process[] processes = Process.GetProcessesByName(Process.GetCurrentProcess().ProcessName);
             commandController.onStop();
             commandController.OnStart();
-            bool isPBMConnected = pbmController.isConnected();
+            isPBMConnected = pbmController.isConnected();
             pgbPBMUpdate.Visible = false;
             toolStripMenuItem2.Visible = false;
             commandController.prevCommand = null;

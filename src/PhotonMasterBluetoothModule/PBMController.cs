@@ -42,11 +42,11 @@ public class PBMController
             this.isConnected();
             data = this.executGetPBMFWRevCommand();
             logger.Debug(data);
-            if (((data != null) && (data != "")))
+            if (((data != null) && (data.Length >= 6)))
             {
                 logger.Debug("version" + data);
-                // Drops the first three and the last three characters of the reply, so the reply
-                // must be at least 6 characters long. For example, a 10-character reply leaves the
+                // Drops the first three and the last three characters of the reply; a shorter
+                // reply leaves the version unset. For example, a 10-character reply leaves the
                 // 4 characters at positions 3 to 6.
                 this.version = data.Substring(3, (data.Length - 6));
             }
@@ -142,7 +142,8 @@ public class PBMController
         {
             // An open port or no port at all leads to a new SerialPort: the open one is closed
             // first, then a fresh one is set up at 38400 baud, 8 data bits, no parity, one stop
-            // bit.
+            // bit. A closed one is replaced too, not reopened, so that the DataReceived handlers
+            // of earlier commands do not stay attached to it.
             if (((this.serialPort != null) && this.serialPort.IsOpen) || (this.serialPort == null))
             {
                 logger.Debug("serial port is open. hence closing - inside open / null");
@@ -161,9 +162,9 @@ public class PBMController
             }
             else if ((this.serialPort != null) && !this.serialPort.IsOpen)
             {
-                this.serialPort.GetLifetimeService();
-                this.serialPort.Open();
-                flag = true;
+                this.closeSerialPort();
+                this.serialPort = null;
+                flag = this.initSerialPort();
             }
         }
         catch (Exception exception)
@@ -328,7 +329,7 @@ public class PBMController
 
     /// <summary>
     /// Same exchange as the firmware query but with the ID command. The reply is trimmed by three
-    /// characters at each end, so a reply shorter than 6 characters throws.
+    /// characters at each end; a reply shorter than 6 characters gives an empty ID.
     /// </summary>
     public string executeGetPBMID()
     {
@@ -362,7 +363,7 @@ public class PBMController
         {
             logger.Error(exception.Message, exception);
         }
-        return stringBuffer.Substring(3, stringBuffer.Length - 6);
+        return stringBuffer.Length >= 6 ? stringBuffer.Substring(3, stringBuffer.Length - 6) : string.Empty;
     }
 
     /// <summary>
@@ -491,7 +492,7 @@ public class PBMController
                                     stringBuffer = string.Empty;
                                     this.step = 2;
                                 }
-                                else if ((stringBuffer == "05O3E7\r") || (stringBuffer == "05O0E4\r"))
+                                else if (stringBuffer.Contains("05O3E7") || stringBuffer.Contains("05O0E4"))
                                 {
                                     this.serialPort.Close();
                                 }
@@ -506,9 +507,9 @@ public class PBMController
                             currentIndex += receivedDataLength;
                             if (currentIndex >= 7)
                             {
-                                // Only these exact 7-character replies move on to the result
-                                // request; any other text keeps accumulating without a match.
-                                if ((stringBuffer == "05O2E6\r") || (stringBuffer == "05O5E9\r"))
+                                // Only these completion codes move on to the result request;
+                                // any other text keeps accumulating without a match.
+                                if (stringBuffer.Contains("05O2E6") || stringBuffer.Contains("05O5E9"))
                                 {
                                     this.serialPort.Write("04PB4\r".ToCharArray(), 0, "04PB4\r".Length);
                                     currentIndex = 0;

@@ -26,6 +26,15 @@ namespace CloudConnector.Tests
             return record;
         }
 
+        /// <summary>
+        /// What the export menu does once its save dialog has given a file name.
+        /// </summary>
+        private static void StartExport(App app, string csv)
+        {
+            typeof(MainForm).GetField("exportFileName", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(app.Form, csv);
+            app.Find<TextBox>("txtPMBCommand").Text = "04UB9";
+        }
+
         private static string[] Devices()
         {
             return File.ReadAllLines(App.Devices);
@@ -43,6 +52,7 @@ namespace CloudConnector.Tests
 
                 Reply(app, new LccCommandEventArgs("05C2.D21\r"));
                 Assert.Contains("05C2.D21", app.Text("txtResult"));
+                Assert.Equal("Export Status: Not Started", app.Text("lblExportStatus"));
             }
         }
 
@@ -54,9 +64,7 @@ namespace CloudConnector.Tests
             using (var app = new App())
             {
                 app.EnterEmail("anna@lab.example");
-                // What the export menu sets once its save dialog has given a file name.
-                typeof(MainForm).GetField("exportFileName", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(app.Form, csv);
-                app.Find<TextBox>("txtPMBCommand").Text = "04UB9";
+                StartExport(app, csv);
 
                 // A record of a type the program does not know ends the export with an error.
                 Reply(app, new LccCommandEventArgs("05U0000C\r"));
@@ -64,7 +72,7 @@ namespace CloudConnector.Tests
                 Assert.Equal("Export Status: Error", app.Text("lblExportStatus"));
                 Assert.False(File.Exists(csv));
 
-                app.Find<TextBox>("txtPMBCommand").Text = "04UB9";
+                StartExport(app, csv);
                 Reply(app, new LccCommandEventArgs("05U0003C\r"));
                 Reply(app, new LccCommandEventArgs(Record(0, 0x03, "1234", "261214093000")));
                 Reply(app, new LccCommandEventArgs(Record(1, 0x0E, "100", "261214094000")));
@@ -121,6 +129,8 @@ namespace CloudConnector.Tests
 
                 app.Find<Button>("btnPBMYes").PerformClick();
                 App.WaitFor(() => !Devices().Any());
+                // With no reply from the module, its ID (named in the firmware event log) is empty.
+                Assert.Equal("", ((PhotonMasterBluetoothModule.PBMController)app.Field("pbmController")).executeGetPBMID());
             }
         }
 
