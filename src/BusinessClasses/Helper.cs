@@ -46,7 +46,7 @@ namespace BusinessClasses
                 logger.WriteLine(DateTime.Now.ToString() + " : " + System.Environment.NewLine +
                                       strClassName + ":" + System.Environment.NewLine +
                                       strComponent + " " + System.Environment.NewLine +
-                                      strMessage + " : " + System.Environment.NewLine);
+                                      strMessage + " : " + exException + System.Environment.NewLine);
                 logger.Flush();
                 logger.Close();
                 return true;
