@@ -38,9 +38,8 @@ public class PBMController
     {
         if (this.isConnected())
         {
-            string data = null;
             this.isConnected();
-            data = this.executGetPBMFWRevCommand();
+            string data = this.executGetPBMFWRevCommand();
             logger.Debug(data);
             if (((data != null) && (data.Length >= 6)))
             {
@@ -98,13 +97,13 @@ public class PBMController
     /// </summary>
     public bool isDFUMode()
     {
-        bool flag = false;
+        bool result = false;
         this.portName = COMPortInfo.getAtmelDFUPort();
         if (!string.IsNullOrEmpty(this.portName))
         {
-            flag = true;
+            result = true;
         }
-        return flag;
+        return result;
     }
 
     /// <summary>
@@ -113,24 +112,24 @@ public class PBMController
     /// </summary>
     public bool isConnected()
     {
-        bool flag = false;
+        bool result = false;
         try
         {
             this.portName = COMPortInfo.getPBMCOMPort();
             if (!string.IsNullOrEmpty(this.portName))
             {
-                flag = this.initSerialPort();
+                result = this.initSerialPort();
             }
         }
         catch (Exception)
         {
         }
-        return flag;
+        return result;
     }
 
     public bool initSerialPort()
     {
-        bool flag = false;
+        bool result = false;
         logger.Debug("port name" + this.portName);
         if (this.serialPort != null)
         {
@@ -158,20 +157,20 @@ public class PBMController
                 logger.Debug("new serial port name" + this.serialPort.PortName);
                 logger.Debug("new serial port is open" + this.serialPort.IsOpen.ToString());
                 this.serialPort.Open();
-                flag = true;
+                result = true;
             }
             else if ((this.serialPort != null) && !this.serialPort.IsOpen)
             {
                 this.closeSerialPort();
                 this.serialPort = null;
-                flag = this.initSerialPort();
+                result = this.initSerialPort();
             }
         }
         catch (Exception exception)
         {
             logger.Error("Error", exception);
         }
-        return flag;
+        return result;
     }
 
     /// <summary>
@@ -179,19 +178,19 @@ public class PBMController
     /// </summary>
     public bool isPBMMode()
     {
-        bool flag = false;
+        bool result = false;
         try
         {
             this.portName = COMPortInfo.getPBMCOMPort();
             if (!string.IsNullOrEmpty(this.portName))
             {
-                flag = true;
+                result = true;
             }
         }
         catch (Exception)
         {
         }
-        return flag;
+        return result;
     }
 
     /// <summary>
@@ -199,7 +198,7 @@ public class PBMController
     /// </summary>
     public bool closeSerialPort()
     {
-        bool flag = false;
+        bool result = false;
         try
         {
             if (this.serialPort != null)
@@ -209,12 +208,12 @@ public class PBMController
                 GC.SuppressFinalize(this);
                 this.serialPort = null;
             }
-            flag = true;
+            result = true;
         }
         catch (Exception)
         {
         }
-        return flag;
+        return result;
     }
 
     /// <summary>
@@ -263,9 +262,9 @@ public class PBMController
             this.serialPort.DataReceived += delegate (object sender, SerialDataReceivedEventArgs e) {
                 try
                 {
-                    string str = this.serialPort.ReadExisting();
-                    int count = str.Length;
-                    stringBuffer += str;
+                    string chunk = this.serialPort.ReadExisting();
+                    int count = chunk.Length;
+                    stringBuffer += chunk;
                     currentIndex += count;
                     if (currentIndex >= 2)
                     {
@@ -289,12 +288,12 @@ public class PBMController
     }
 
     /// <summary>
-    /// Sends the firmware revision query and waits 1000 ms (0x3e8). It returns whatever arrived in
+    /// Sends the firmware revision query and waits 1000 ms. It returns whatever arrived in
     /// that time, which may be empty. The handler closes the port once 8 characters have arrived.
     /// </summary>
     public string executGetPBMFWRevCommand()
     {
-        string str = "04CA7\r";
+        string command = "04CA7\r";
         string stringBuffer = string.Empty;
         int currentIndex = 0;
         new Thread(new ThreadStart(this.Read));
@@ -317,8 +316,8 @@ public class PBMController
                     logger.Error(exception.Message, exception);
                 }
             };
-            this.serialPort.Write(str.ToCharArray(), 0, str.Length);
-            Thread.Sleep(0x3e8);
+            this.serialPort.Write(command.ToCharArray(), 0, command.Length);
+            Thread.Sleep(1000);
         }
         catch (Exception exception)
         {
@@ -333,7 +332,7 @@ public class PBMController
     /// </summary>
     public string executeGetPBMID()
     {
-        string str = "04BA6\r";
+        string command = "04BA6\r";
         string stringBuffer = string.Empty;
         int currentIndex = 0;
         new Thread(new ThreadStart(this.Read));
@@ -356,8 +355,8 @@ public class PBMController
                     logger.Error(exception.Message, exception);
                 }
             };
-            this.serialPort.Write(str.ToCharArray(), 0, str.Length);
-            Thread.Sleep(0x3e8);
+            this.serialPort.Write(command.ToCharArray(), 0, command.Length);
+            Thread.Sleep(1000);
         }
         catch (Exception exception)
         {
@@ -436,10 +435,10 @@ public class PBMController
                             break;
                     }
                 }
-                catch (Exception exception1)
+                catch (Exception exception)
                 {
                     this.serialPort.Close();
-                    logger.Error(exception1.Message, exception1);
+                    logger.Error(exception.Message, exception);
                 }
             };
             this.serialPort.Write(command.ToCharArray(), 0, command.Length);
@@ -553,14 +552,14 @@ public class PBMController
     }
 
     /// <summary>
-    /// Binary read into a 64-byte buffer (0x40). An event is raised whenever a single chunk holds
+    /// Binary read into a 64-byte buffer. An event is raised whenever a single chunk holds
     /// at least 5 bytes, and it carries every byte received so far. The buffer is never reset, so
     /// more than 64 bytes in total throw, and the catch closes the port.
     /// </summary>
     public void executeGetLastCapturedRLUCommand(string command)
     {
         int currentIndex = 0;
-        byte[] dataBuffer = new byte[0x40];
+        byte[] dataBuffer = new byte[64];
         try
         {
             this.serialPort.DataReceived += delegate (object sender, SerialDataReceivedEventArgs e) {
@@ -571,15 +570,15 @@ public class PBMController
                     currentIndex += length;
                     if (length >= 5)
                     {
-                        byte[] sourceArray = new byte[currentIndex];
-                        Array.Copy(dataBuffer, 0, sourceArray, 0, currentIndex);
-                        this.raiseAppSerialDataEvent(sourceArray);
+                        byte[] received = new byte[currentIndex];
+                        Array.Copy(dataBuffer, 0, received, 0, currentIndex);
+                        this.raiseAppSerialDataEvent(received);
                     }
                 }
-                catch (Exception exception1)
+                catch (Exception exception)
                 {
                     this.serialPort.Close();
-                    logger.Error(exception1.Message, exception1);
+                    logger.Error(exception.Message, exception);
                 }
             };
             this.serialPort.Write(command.ToCharArray(), 0, command.Length);
@@ -593,7 +592,7 @@ public class PBMController
     public void executeRLUCommand(string command)
     {
         int currentIndex = 0;
-        byte[] dataBuffer = new byte[0x40];
+        byte[] dataBuffer = new byte[64];
         try
         {
             this.serialPort.DataReceived += delegate (object sender, SerialDataReceivedEventArgs e) {
@@ -604,15 +603,15 @@ public class PBMController
                     currentIndex += length;
                     if (length >= 5)
                     {
-                        byte[] sourceArray = new byte[currentIndex];
-                        Array.Copy(dataBuffer, 0, sourceArray, 0, currentIndex);
-                        this.raiseAppSerialDataEvent(sourceArray);
+                        byte[] received = new byte[currentIndex];
+                        Array.Copy(dataBuffer, 0, received, 0, currentIndex);
+                        this.raiseAppSerialDataEvent(received);
                     }
                 }
-                catch (Exception exception1)
+                catch (Exception exception)
                 {
                     this.serialPort.Close();
-                    logger.Error(exception1.Message, exception1);
+                    logger.Error(exception.Message, exception);
                 }
             };
             this.serialPort.Write(command.ToCharArray(), 0, command.Length);
