@@ -22,12 +22,12 @@ public class CCVersionManagerVO : AppVersionManagerVO
     /// </summary>
     public void setNums()
     {
-        int[] numArray = new int[3];
-        if (!(string.IsNullOrEmpty(this.appVersion) || !"CC".Equals(this.appName)))
+        int[] nums = new int[3];
+        if (!string.IsNullOrEmpty(this.appVersion) && "CC".Equals(this.appName))
         {
-            numArray = (from s in this.appVersion.Split(new char[] { '.' }) select int.Parse(s)).ToArray<int>();
+            nums = (from s in this.appVersion.Split(new char[] { '.' }) select int.Parse(s)).ToArray();
         }
-        this.Nums = numArray;
+        this.Nums = nums;
     }
 }
 }

@@ -335,7 +335,7 @@ namespace WebServiceController
 
         public async Task<CCVersionManagerVO> getCCLatestVersionAsync(string command)
         {
-            List<CCVersionManagerVO> ccCersions = null;
+            List<CCVersionManagerVO> ccVersions = null;
             string url = null;
             try
             {
@@ -347,14 +347,14 @@ namespace WebServiceController
                 if (result.statusCode == 1 && !string.IsNullOrEmpty(result.result) && result.result != "[]")
                 {
                     JavaScriptSerializer js = new JavaScriptSerializer();
-                    ccCersions = js.Deserialize<IEnumerable<CCVersionManagerVO>>(result.result).ToList<CCVersionManagerVO>();
-                    foreach (CCVersionManagerVO ccVersion in ccCersions)
+                    ccVersions = js.Deserialize<IEnumerable<CCVersionManagerVO>>(result.result).ToList();
+                    foreach (CCVersionManagerVO ccVersion in ccVersions)
                     {
                         ccVersion.setNums();
                     }
                     // Newest active version by the first three numeric parts. If none is active,
                     // [0] throws and the catch returns null.
-                    return ccCersions.Where(v => v.status == "Active").OrderByDescending(v => v.Nums[0]).ThenByDescending(v => v.Nums[1]).ThenByDescending(v => v.Nums[2]).ToList<CCVersionManagerVO>()[0];
+                    return ccVersions.Where(v => v.status == "Active").OrderByDescending(v => v.Nums[0]).ThenByDescending(v => v.Nums[1]).ThenByDescending(v => v.Nums[2]).ToList()[0];
                 }
                 else if (result.statusCode == -1 && mainForm is MainForm)
                 {
@@ -369,7 +369,7 @@ namespace WebServiceController
         }
         public async Task<PBMVersionManagerVO> getPBMLatestVersionAsync(string command)
         {
-            List<PBMVersionManagerVO> pbmCersions = null;
+            List<PBMVersionManagerVO> pbmVersions = null;
             string url = null;
             Content result = null;
             try
@@ -379,12 +379,12 @@ namespace WebServiceController
                 if (result.statusCode == 1 && !string.IsNullOrEmpty(result.result) && result.result != "[]")
                 {
                     JavaScriptSerializer js = new JavaScriptSerializer();
-                    pbmCersions = js.Deserialize<IEnumerable<PBMVersionManagerVO>>(result.result).ToList<PBMVersionManagerVO>();
-                    foreach (PBMVersionManagerVO pbmVersion in pbmCersions)
+                    pbmVersions = js.Deserialize<IEnumerable<PBMVersionManagerVO>>(result.result).ToList();
+                    foreach (PBMVersionManagerVO pbmVersion in pbmVersions)
                     {
                         pbmVersion.setNums();
                     }
-                    return pbmCersions.Where(v => v.status == "Active").OrderByDescending(s => s.Nums[0]).ThenByDescending(s => s.Nums[1]).ThenByDescending(s => s.Nums[2]).ToList<PBMVersionManagerVO>()[0];
+                    return pbmVersions.Where(v => v.status == "Active").OrderByDescending(s => s.Nums[0]).ThenByDescending(s => s.Nums[1]).ThenByDescending(s => s.Nums[2]).ToList()[0];
                 }
                 else if (result.statusCode == -1 && mainForm is MainForm)
                 {
@@ -420,8 +420,8 @@ namespace WebServiceController
                     System.DateTime origin = new System.DateTime(1970, 1, 1, 0, 0, 0, System.DateTimeKind.Utc);
                     // Command dates are Unix milliseconds; adding one minute gives the expiry,
                     // e.g. 0 ms expires at 00:01 UTC on 1970-01-01.
-                    System.DateTime temp = origin.AddMilliseconds(command.date).AddMinutes(1);
-                    if (temp < DateTime.UtcNow || !command.active)
+                    System.DateTime expiry = origin.AddMilliseconds(command.date).AddMinutes(1);
+                    if (expiry < DateTime.UtcNow || !command.active)
                     {
                         command = null;
                     }
@@ -529,7 +529,7 @@ namespace WebServiceController
                     if (result.statusCode == 1 && !string.IsNullOrEmpty(result.result))
                     {
                         JavaScriptSerializer js = new JavaScriptSerializer();
-                        commands = js.Deserialize<IEnumerable<LccCommandVO>>(result.result).ToList<LccCommandVO>();
+                        commands = js.Deserialize<IEnumerable<LccCommandVO>>(result.result).ToList();
                     }
                     else if (result.statusCode == -1 && mainForm is MainForm)
                     {

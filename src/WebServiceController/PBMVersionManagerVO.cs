@@ -22,25 +22,25 @@ public class PBMVersionManagerVO : AppVersionManagerVO
     /// </summary>
     public void setNums()
     {
-        int[] numArray = new int[3];
-        if (!(string.IsNullOrEmpty(this.appVersion) || !"PBM".Equals(this.appName)))
+        int[] nums = new int[3];
+        if (!string.IsNullOrEmpty(this.appVersion) && "PBM".Equals(this.appName))
         {
-            string[] strArray = this.appVersion.Split(new char[] { '.' });
-            if (strArray.Length == 2)
+            string[] parts = this.appVersion.Split(new char[] { '.' });
+            if (parts.Length == 2)
             {
-                numArray[1] = int.Parse(strArray[0]);
-                if (strArray[1].Length == 2)
+                nums[1] = int.Parse(parts[0]);
+                if (parts[1].Length == 2)
                 {
-                    numArray[2] = ((strArray[1][0] < 'A') ? (strArray[1][0] - '0') : (10 + (strArray[1][0] - 'A'))) * 0x24;
-                    numArray[2] += (strArray[1][1] < 'A') ? (strArray[1][1] - '0') : (10 + (strArray[1][1] - 'A'));
+                    nums[2] = ((parts[1][0] < 'A') ? (parts[1][0] - '0') : (10 + (parts[1][0] - 'A'))) * 36;
+                    nums[2] += (parts[1][1] < 'A') ? (parts[1][1] - '0') : (10 + (parts[1][1] - 'A'));
                 }
                 else
                 {
-                    numArray[2] = (strArray[1][0] < 'A') ? (strArray[1][0] - '0') : (10 + (strArray[1][0] - 'A'));
+                    nums[2] = (parts[1][0] < 'A') ? (parts[1][0] - '0') : (10 + (parts[1][0] - 'A'));
                 }
             }
         }
-        this.Nums = numArray;
+        this.Nums = nums;
     }
 }
 }
