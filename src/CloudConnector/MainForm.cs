@@ -740,13 +740,13 @@ namespace CloudConnector
                             //PBM New Version Format A.PA
                             if (ver[1].Length == 2)
                             {
-                                minor = ((ver[1][0] < 'A') ? (ver[1][0] - 48) : (10 + (ver[1][0] - 65))) * 36
-                                        + ((ver[1][1] < 'A') ? (ver[1][1] - 48) : (10 + (ver[1][1] - 65)));
+                                minor = ((ver[1][0] < 'A') ? (ver[1][0] - '0') : (10 + (ver[1][0] - 'A'))) * 36
+                                        + ((ver[1][1] < 'A') ? (ver[1][1] - '0') : (10 + (ver[1][1] - 'A')));
                             }
                             else
                             {
                                 //PBM Old PBM Version Format A.P
-                                minor = ((ver[1][0] < 'A') ? (ver[1][0] - 48) : (10 + (ver[1][0] - 65)));
+                                minor = ((ver[1][0] < 'A') ? (ver[1][0] - '0') : (10 + (ver[1][0] - 'A')));
                             }
                         }
 
@@ -980,8 +980,8 @@ namespace CloudConnector
                 lblPBMUpdateContent.Text = rm.GetString("UpgradingMessage", ci);
                 pgbPBMUpdate.Visible = true;
                 pgbPBMUpdate.Value = 10;
-                String commdand = "06MA529\r";
-                pbmController.executeCommand(commdand);
+                String command = "06MA529\r";
+                pbmController.executeCommand(command);
                 Thread.Sleep(1500);
                 pgbPBMUpdate.Value = 25;
 
@@ -2765,8 +2765,8 @@ namespace CloudConnector
         private void toolStripMenuItem3_Click(object sender, EventArgs e)
         {
             pbmController.initSerialPort();
-            String commdand = "06MA529\r";
-            pbmController.executeCommand(commdand);
+            String command = "06MA529\r";
+            pbmController.executeCommand(command);
             Thread.Sleep(3000);
 
             String flashTool = Directory.GetCurrentDirectory() + "\\CloudConnectorUtility.exe";
@@ -2782,7 +2782,6 @@ namespace CloudConnector
 
             restartProcess.Start();
             logger.Debug("External process finished");
-            Process[] processes = Process.GetProcessesByName(Process.GetCurrentProcess().ProcessName);
             commandController.onStop();
             commandController.OnStart();
             isPBMConnected = pbmController.isConnected();
