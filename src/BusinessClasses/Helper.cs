@@ -84,8 +84,8 @@ namespace BusinessClasses
         {
             try
             {
-                string userName = GetHashedText(user.UserName);
-                string password = GetHashedText(user.Password);
+                string userName = GetProtectedText(user.UserName);
+                string password = GetProtectedText(user.Password);
                 string credFilePath = Config.DataFolder + Config.CachedDataFolder + Config.CredentialFileName;
                 if (File.Exists(credFilePath))
                 {
@@ -126,8 +126,8 @@ namespace BusinessClasses
                         string userName = sr.ReadLine();
                         string password = sr.ReadLine();
                         user = new User();
-                        user.UserName = DecodeHashedText(userName);
-                        user.Password = DecodeHashedText(password);
+                        user.UserName = DecodeProtectedText(userName);
+                        user.Password = DecodeProtectedText(password);
                     }
                 }
             }
@@ -139,10 +139,10 @@ namespace BusinessClasses
         }
         #endregion
         /// <summary>
-        /// Despite the name this is reversible DPAPI protection bound to the current Windows user,
-        /// not a hash. ASCII encoding turns non-ASCII characters into '?'.
+        /// Reversible DPAPI protection bound to the current Windows user, not a hash. ASCII
+        /// encoding turns non-ASCII characters into '?'.
         /// </summary>
-        private string GetHashedText(string toEncode)
+        private string GetProtectedText(string toEncode)
         {
             byte[] toEncodeAsBytes
                   = System.Text.ASCIIEncoding.ASCII.GetBytes(toEncode);
@@ -156,7 +156,7 @@ namespace BusinessClasses
         /// Invalid Base64 throws before the fallback, so only undecryptable but valid Base64 is
         /// returned as raw bytes.
         /// </summary>
-        private string DecodeHashedText(string encodedData)
+        private string DecodeProtectedText(string encodedData)
         {
             byte[] encodedDataAsBytes
                  = System.Convert.FromBase64String(encodedData);
